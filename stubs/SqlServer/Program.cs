@@ -310,8 +310,19 @@ class Session
         body.Write(50000); body.Write((byte)1); body.Write((byte)16);
         body.Write((ushort)message.Length); body.Write(Encoding.Unicode.GetBytes(message));
         body.Write((byte)0); body.Write((byte)0); body.Write(1);
-        var bytes = ((MemoryStream)body.BaseStream).ToArray();
-        w.Write((byte)0xAA); w.Write((ushort)bytes.Length); w.Write(bytes);
+        Token(0xAA, body);
+    }
+
+    /// <summary>The TDS type code and size a column of .NET type t is sent with; 0xE7 (nvarchar) for the rest.</summary>
+    static (byte Code, byte Size) TdsType(Type t)
+    {
+        if (t == typeof(Guid)) return (0x24, 16);
+        if (t == typeof(bool)) return (0x68, 1);
+        if (t == typeof(int) || t == typeof(short) || t == typeof(byte) || t == typeof(sbyte) || t == typeof(ushort)) return (0x26, 4);
+        if (t == typeof(long) || t == typeof(uint)) return (0x26, 8);
+        if (t == typeof(DateTime)) return (0x2A, 7);
+        if (t == typeof(TimeSpan)) return (0x29, 7);
+        return (0xE7, 0);
     }
 
     /// <summary>Every column is sent nullable and updateable, with the TDS type of its .NET type.</summary>
@@ -321,14 +332,10 @@ class Session
         for (int i = 0; i < reader.FieldCount; i++)
         {
             w.Write(0); w.Write((ushort)0x0005);
-            Type t = reader.GetFieldType(i);
-            if (t == typeof(Guid)) w.Write(new byte[] { 0x24, 16 });
-            else if (t == typeof(bool)) w.Write(new byte[] { 0x68, 1 });
-            else if (t == typeof(int) || t == typeof(short) || t == typeof(byte) || t == typeof(sbyte) || t == typeof(ushort)) w.Write(new byte[] { 0x26, 4 });
-            else if (t == typeof(long) || t == typeof(uint)) w.Write(new byte[] { 0x26, 8 });
-            else if (t == typeof(DateTime)) w.Write(new byte[] { 0x2A, 7 });
-            else if (t == typeof(TimeSpan)) w.Write(new byte[] { 0x29, 7 });
-            else { w.Write((byte)0xE7); w.Write((ushort)8000); w.Write(Collation); }
+            var type = TdsType(reader.GetFieldType(i));
+            w.Write(type.Code);
+            if (type.Code == 0xE7) { w.Write((ushort)8000); w.Write(Collation); }
+            else w.Write(type.Size);
             string name = reader.GetName(i);
             w.Write((byte)name.Length); w.Write(Encoding.Unicode.GetBytes(name));
         }
@@ -339,21 +346,20 @@ class Session
         w.Write((byte)0xD1);
         for (int i = 0; i < reader.FieldCount; i++)
         {
-            Type t = reader.GetFieldType(i);
+            var type = TdsType(reader.GetFieldType(i));
             object v = reader.IsDBNull(i) ? null : reader.GetValue(i);
-            bool text = !(t == typeof(Guid) || t == typeof(bool) || t == typeof(int) || t == typeof(short) || t == typeof(byte) || t == typeof(sbyte)
-                || t == typeof(ushort) || t == typeof(long) || t == typeof(uint) || t == typeof(DateTime) || t == typeof(TimeSpan));
-            if (v == null) { if (text) w.Write((ushort)0xFFFF); else w.Write((byte)0); continue; }
-            if (v is Guid g) { w.Write((byte)16); w.Write(g.ToByteArray()); }
-            else if (v is bool b) { w.Write((byte)1); w.Write(b); }
-            else if (t == typeof(long) || t == typeof(uint)) { w.Write((byte)8); w.Write(Convert.ToInt64(v)); }
-            else if (v is DateTime d) { w.Write((byte)8); Number(d.TimeOfDay.Ticks, 5); Number(d.Date.Ticks / TimeSpan.TicksPerDay, 3); }
-            else if (v is TimeSpan s) { w.Write((byte)5); Number(s.Ticks, 5); }
-            else if (!text) { w.Write((byte)4); w.Write(Convert.ToInt32(v)); }
-            else
+            if (v == null) { if (type.Code == 0xE7) w.Write((ushort)0xFFFF); else w.Write((byte)0); continue; }
+            switch (type.Code)
             {
-                var bytes = Encoding.Unicode.GetBytes(Convert.ToString(v));
-                w.Write((ushort)bytes.Length); w.Write(bytes);
+                case 0x24: w.Write((byte)16); w.Write(((Guid)v).ToByteArray()); break;
+                case 0x68: w.Write((byte)1); w.Write((bool)v); break;
+                case 0x26: w.Write(type.Size); if (type.Size == 8) w.Write(Convert.ToInt64(v)); else w.Write(Convert.ToInt32(v)); break;
+                case 0x2A: var d = (DateTime)v; w.Write((byte)8); Number(d.TimeOfDay.Ticks, 5); Number(d.Date.Ticks / TimeSpan.TicksPerDay, 3); break;
+                case 0x29: w.Write((byte)5); Number(((TimeSpan)v).Ticks, 5); break;
+                default:
+                    var bytes = Encoding.Unicode.GetBytes(Convert.ToString(v));
+                    w.Write((ushort)bytes.Length); w.Write(bytes);
+                    break;
             }
         }
     }
