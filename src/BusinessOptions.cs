@@ -42,9 +42,12 @@ namespace MedicalManage.Business.Core
                     // A null terminal number becomes an empty string, which leaves only the
                     // default configs to match.
                     cmd.Parameters.Add(DBClient.GetDBParameter("@terminalNo", terminalNo ?? string.Empty));
+                    // Only today's exceptions are joined, so an exception on another day adds no row
+                    // that would fall to the weekday check.
+                    cmd.Parameters.Add(DBClient.GetDBParameter("@today", DateTime.Today));
                     cmd.CommandText = @"select c.*,e.type,e.date
                         from shutdownconfigs c
-                        left join shutdownconfigexceptions e on c.id = e.shutdownconfigid
+                        left join shutdownconfigexceptions e on c.id = e.shutdownconfigid and e.date = @today
                         left join shutdownconfigterminalrelations r on c.id = r.shutdownconfigid
                         where r.terminalid = @terminalNo or c.isdefault = 1";
 

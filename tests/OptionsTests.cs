@@ -29,10 +29,10 @@ public class OptionsTests
         return id;
     }
 
-    static void ExceptionToday(Guid config, ShutdownConfigExceptionType type)
+    static void Exception(Guid config, ShutdownConfigExceptionType type, int daysFromToday = 0)
     {
         TestSupport.Execute("insert into shutdownconfigexceptions(id, shutdownconfigid, type, date) values(@id, @config, @type, @date)",
-            ("@id", Guid.NewGuid()), ("@config", config), ("@type", (int)type), ("@date", DateTime.Today));
+            ("@id", Guid.NewGuid()), ("@config", config), ("@type", (int)type), ("@date", DateTime.Today.AddDays(daysFromToday)));
     }
 
     static DateTime? Options(string terminal)
@@ -66,9 +66,12 @@ public class OptionsTests
     public void ExceptionsToday_DisableDropsAConfig_SpecialTimeKeepsOneFlaggedOff()
     {
         string terminal = NewTerminal();
-        ExceptionToday(Config(terminal, TimeSpan.Zero, new TimeSpan(18, 0, 0)), ShutdownConfigExceptionType.Disable);
+        var disabled = Config(terminal, TimeSpan.Zero, new TimeSpan(18, 0, 0));
+        Exception(disabled, ShutdownConfigExceptionType.Disable);
+        // An exception on another day must not bring the disabled config back today.
+        Exception(disabled, ShutdownConfigExceptionType.SpecialTime, -1);
         Config(terminal, TimeSpan.Zero, new TimeSpan(21, 0, 0));
-        ExceptionToday(Config(terminal, TimeSpan.Zero, new TimeSpan(20, 0, 0), today: false), ShutdownConfigExceptionType.SpecialTime);
+        Exception(Config(terminal, TimeSpan.Zero, new TimeSpan(20, 0, 0), today: false), ShutdownConfigExceptionType.SpecialTime);
         Config(terminal, TimeSpan.Zero, new TimeSpan(19, 0, 0), today: false);
 
         // 18:00 is disabled and 19:00 is not flagged today: the earliest left is 20:00.
