@@ -32,14 +32,15 @@ namespace MedicalManage.Business.Core
             {
                 conn.Open();
                 // The read, the update and the record insert share this transaction; if either
-                // step throws, nothing is committed.
+                // step throws, nothing is committed. The read's lock hints hold the counter (or,
+                // for a new name, its place) until the commit, so calls on one name run in turn.
                 var tran = conn.BeginTransaction();
 
                 // 更新计数器操作
                 using (var cmd = DBClient.GetDBCommand(conn, tran))
                 {
                     cmd.Parameters.Add(DBClient.GetDBParameter("@name", counterName));
-                    cmd.CommandText = "select * from Counter where name = @name";
+                    cmd.CommandText = "select * from Counter with (updlock, holdlock) where name = @name";
 
                     RaltariaLogger.Info("操作Sql：" + cmd.CommandText);
 

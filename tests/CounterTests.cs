@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using MedicalManage.Business.Core;
 using MedicalManage.Model.Core;
 using Xunit;
@@ -25,6 +26,17 @@ public class CounterTests
         Assert.Equal(new[] { 1, 2 }, records.Select(r => (int)r[0]));
         Assert.All(records, r => Assert.Equal(new object[] { DBNull.Value, "refused", true }, r.Skip(1)));
         Assert.Equal(2, (int)Assert.Single(TestSupport.Query("select count from Counter where name = @name", ("@name", name)))[0]);
+    }
+
+    [Fact]
+    public async Task Count_ConcurrentCallsOnANewName_EachGetsItsOwnCount()
+    {
+        string name = "counter-" + Guid.NewGuid();
+
+        var counts = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Factory.StartNew(() => new BusinessCounter().Count(Call(name)), TaskCreationOptions.LongRunning)));
+
+        Assert.Equal(Enumerable.Range(1, 8), counts.OrderBy(c => c));
+        Assert.Equal(8, (int)Assert.Single(TestSupport.Query("select count from Counter where name = @name", ("@name", name)))[0]);
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 // Stand-in for SQL Server, which these machines lack: a small TDS server on 127.0.0.1 that the
 // unchanged System.Data.SqlClient talks to. Every statement is handed on to MariaDB (session
-// sql_mode MSSQL) through MySqlConnector; only the schema's uniqueidentifier and bit types are
-// translated, when the schema is applied at start.
+// sql_mode MSSQL) through MySqlConnector; only the schema's uniqueidentifier and bit types, when
+// the schema is applied at start, and the table hint WITH (UPDLOCK, HOLDLOCK) are translated.
 // Usage: SqlServer PORT MARIADB_CONNECTION_STRING SCHEMA_FILE
 using System;
 using System.Collections.Generic;
@@ -182,6 +182,7 @@ class Session
             case 7: tx?.Commit(); tx = null; type = 9; break;
             case 8: tx?.Rollback(); tx = null; type = 10; break;
         }
+        if (type > 8) new MySqlCommand("DO RELEASE_ALL_LOCKS()", db).ExecuteNonQuery();
         if (type != 0)
         {
             // BEGIN gives the new descriptor as the new value; COMMIT and ROLLBACK give it as the old one.
@@ -264,8 +265,17 @@ class Session
         long count = 0;
         bool select = false;
         var start = w.BaseStream.Position;
+        // WITH (UPDLOCK, HOLDLOCK) on a table: a named lock on the table, held until the transaction ends.
+        var hint = Regex.Match(sql, @"(\w+)\s+with\s*\(\s*updlock\s*,\s*holdlock\s*\)", RegexOptions.IgnoreCase);
+        sql = sql.Remove(hint.Index + hint.Groups[1].Length, hint.Length - hint.Groups[1].Length);
         try
         {
+            if (hint.Success)
+            {
+                var lockCmd = new MySqlCommand("SELECT GET_LOCK(@table, 60)", db, tx);
+                lockCmd.Parameters.AddWithValue("@table", hint.Groups[1].Value);
+                lockCmd.ExecuteScalar();
+            }
             using (var cmd = new MySqlCommand(sql, db, tx))
             {
                 foreach (var p in parameters) cmd.Parameters.AddWithValue(p.Key, p.Value ?? DBNull.Value);
