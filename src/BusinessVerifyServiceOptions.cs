@@ -185,12 +185,24 @@ namespace MedicalManage.Business.Core
                             //延时等待
                             Thread.Sleep(desktopConfigSyncProcDelayMulitSecond);
 
-                            //进行数据整合
-                            SyncDesktopConfigToDatabase();
+                            // The sync and the reset run under lockObj, so uploads wait rather
+                            // than change the cached lists while they are written.
+                            lock (this.lockObj)
+                            {
+                                try
+                                {
+                                    //进行数据整合
+                                    SyncDesktopConfigToDatabase();
+                                }
+                                catch (Exception ex)
+                                {
+                                    // The configs stay cached, so the next delayed sync writes them.
+                                    WriteError(ex);
+                                }
 
-                            // This runs on the worker thread outside lockObj. Once it is reset,
-                            // the next upload starts a new delayed sync.
-                            SetCacheTerminalDesktopConfigCount(appId, 0);
+                                // Once it is reset, the next upload starts a new delayed sync.
+                                SetCacheTerminalDesktopConfigCount(appId, 0);
+                            }
                         };
                         Thread thread = new Thread(threadStart);
                         thread.Start();
@@ -429,9 +441,10 @@ namespace MedicalManage.Business.Core
             }
             catch (Exception ex)
             {
-                // Any load or parse error is swallowed. The finally block still decides from
+                // Any load or parse error is logged. The finally block still decides from
                 // whatever the fields currently hold.
                 string message = ex.Message;
+                RaltariaLogger.Error("配置文件读取失败：" + lpCfgFile + " " + message);
             }
             finally
             {
@@ -826,7 +839,12 @@ namespace MedicalManage.Business.Core
                             if (!exist)
                             {
                                 //不存在则添加，
-                                options2.Where(t => t.ProductName == input.ProductName).First().DesktopModels.Add(findModles);
+                                UploadTerminalDesktopConfigInputParam desktopConfig = options2.Where(t => t.ProductName == input.ProductName).First();
+                                if (desktopConfig.DesktopModels == null)
+                                {
+                                    desktopConfig.DesktopModels = new List<string>();
+                                }
+                                desktopConfig.DesktopModels.Add(findModles);
                             }
                         }
                     }

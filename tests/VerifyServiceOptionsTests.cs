@@ -75,4 +75,38 @@ public class VerifyServiceOptionsTests
         Assert.Equal(new[] { "m1", "m3" }, service.QueryUnAvailableModules(p1).OrderBy(m => m));
         Assert.Equal(new[] { "m4" }, service.QueryUnAvailableModules(p2));
     }
+
+    [Fact]
+    public void UploadTerminalDesktopConfig_FailedSync_TheNextUploadSyncsAgain()
+    {
+        string product = "P3-" + Run;
+        var service = new BusinessVerifyServiceOptions();
+        using (TestSupport.UseSettings(("appid", "failing-" + Run), ("syncprocdelaysecond", "1")))
+        {
+            // With no module list the delayed write fails; the list given next is merged and written.
+            service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = product });
+            Thread.Sleep(2000);
+            service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = product, DesktopModels = new List<string> { "m1" } });
+            Thread.Sleep(2000);
+        }
+
+        Assert.Equal(new[] { "m1" }, service.QueryUnAvailableModules(product));
+    }
+
+    [Fact]
+    public void UploadTerminalDesktopConfig_WhileTheSyncRuns_IsWrittenToo()
+    {
+        var products = Enumerable.Range(0, 100).Select(i => "P4-" + i + "-" + Run).ToList();
+        var service = new BusinessVerifyServiceOptions();
+        using (TestSupport.UseSettings(("appid", "busy-" + Run), ("syncprocdelaysecond", "1")))
+        {
+            products.ForEach(p => service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = p, DesktopModels = new List<string> { "m" } }));
+            while (service.QueryUnAvailableModules(products[0]).Count == 0) Thread.Sleep(10);
+            products.Add("P4-late-" + Run);
+            service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = products.Last(), DesktopModels = new List<string> { "m" } });
+            for (int i = 0; i < 100 && service.QueryUnAvailableModules(products.Last()).Count == 0; i++) Thread.Sleep(100);
+        }
+
+        Assert.All(products, p => Assert.Equal(new[] { "m" }, service.QueryUnAvailableModules(p)));
+    }
 }
