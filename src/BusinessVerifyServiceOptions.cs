@@ -23,15 +23,15 @@ namespace MedicalManage.Business.Core
 {
     /// <summary>
     /// Per-hospital licence checks and terminal reporting. All shared state lives in the runtime
-    /// cache under keys suffixed with appId, and the public entry points serialize access to it
-    /// through lockObj.
+    /// cache under keys suffixed with appId, and the public entry points of every instance
+    /// serialize access to it through the static lockObj.
     /// </summary>
     public class BusinessVerifyServiceOptions : MedicalManage.Business.Common.ServiceBusiness
     {
         /// <summary>
         /// 终端配置缓存锁
         /// </summary>
-        private object lockObj = new object();
+        private static object lockObj = new object();
 
         #region 配置文件变量
         /// <summary>
@@ -79,7 +79,7 @@ namespace MedicalManage.Business.Core
 
             // Queue reads, modifications and writes back to the cache must not interleave between
             // concurrent callers, so the whole check runs under one lock.
-            lock (this.lockObj)
+            lock (lockObj)
             {
                 ///检测配置文件
                 bool started = CheckAppConfiFileAndContent();
@@ -158,7 +158,7 @@ namespace MedicalManage.Business.Core
         {
             string result = string.Empty;
 
-            lock (this.lockObj)
+            lock (lockObj)
             {
                 ///检测配置文件
                 bool started = CheckAppConfiFileAndContent();
@@ -187,7 +187,7 @@ namespace MedicalManage.Business.Core
 
                             // The sync and the reset run under lockObj, so uploads wait rather
                             // than change the cached lists while they are written.
-                            lock (this.lockObj)
+                            lock (lockObj)
                             {
                                 try
                                 {

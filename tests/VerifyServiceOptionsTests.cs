@@ -103,7 +103,8 @@ public class VerifyServiceOptionsTests
             products.ForEach(p => service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = p, DesktopModels = new List<string> { "m" } }));
             while (service.QueryUnAvailableModules(products[0]).Count == 0) Thread.Sleep(10);
             products.Add("P4-late-" + Run);
-            service.UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = products.Last(), DesktopModels = new List<string> { "m" } });
+            // Through another instance, as a service that makes one per call: the cache is shared.
+            new BusinessVerifyServiceOptions().UploadTerminalDesktopConfig(new UploadTerminalDesktopConfigInputParam { ProductName = products.Last(), DesktopModels = new List<string> { "m" } });
             for (int i = 0; i < 100 && service.QueryUnAvailableModules(products.Last()).Count == 0; i++) Thread.Sleep(100);
         }
 
