@@ -29,7 +29,7 @@ public class OptionsTests
         return id;
     }
 
-    static void Exception(Guid config, ShutdownConfigExceptionType type, int daysFromToday = 0)
+    static void AddException(Guid config, ShutdownConfigExceptionType type, int daysFromToday = 0)
     {
         TestSupport.Execute("insert into shutdownconfigexceptions(id, shutdownconfigid, type, date) values(@id, @config, @type, @date)",
             ("@id", Guid.NewGuid()), ("@config", config), ("@type", (int)type), ("@date", DateTime.Today.AddDays(daysFromToday)));
@@ -67,11 +67,11 @@ public class OptionsTests
     {
         string terminal = NewTerminal();
         var disabled = Config(terminal, TimeSpan.Zero, new TimeSpan(18, 0, 0));
-        Exception(disabled, ShutdownConfigExceptionType.Disable);
+        AddException(disabled, ShutdownConfigExceptionType.Disable);
         // An exception on another day must not bring the disabled config back today.
-        Exception(disabled, ShutdownConfigExceptionType.SpecialTime, -1);
+        AddException(disabled, ShutdownConfigExceptionType.SpecialTime, -1);
         Config(terminal, TimeSpan.Zero, new TimeSpan(21, 0, 0));
-        Exception(Config(terminal, TimeSpan.Zero, new TimeSpan(20, 0, 0), today: false), ShutdownConfigExceptionType.SpecialTime);
+        AddException(Config(terminal, TimeSpan.Zero, new TimeSpan(20, 0, 0), today: false), ShutdownConfigExceptionType.SpecialTime);
         Config(terminal, TimeSpan.Zero, new TimeSpan(19, 0, 0), today: false);
 
         // 18:00 is disabled and 19:00 is not flagged today: the earliest left is 20:00.
