@@ -81,8 +81,6 @@ namespace MedicalManage.Business.Core
             var day = now.Date;
             foreach (DataRow row in shutdownConfigTable.Rows)
             {
-                var shutdownConfigname = row["name"].ToString();
-
                 var isdefault = bool.Parse(row["isdefault"].ToString());
                 if (isdefault == false)
                 {
@@ -132,7 +130,6 @@ namespace MedicalManage.Business.Core
                 }
             }
 
-            var shutdownDayTime = day;
             if (shutdownConfigTableIsdefault) // 如果全部都是默认的
             {
                 // Default times are used only when no terminal-specific config matched.
@@ -160,8 +157,7 @@ namespace MedicalManage.Business.Core
                 {
                     // Otherwise the earliest shutdown time is added to today's date, for example
                     // 18:00 today.
-                    shutdownDayTime = shutdownDayTime.Add(earliestShutdownTime);
-                    return shutdownDayTime;
+                    return day.Add(earliestShutdownTime);
                 }
             }
         }

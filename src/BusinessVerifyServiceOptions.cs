@@ -222,10 +222,8 @@ namespace MedicalManage.Business.Core
         /// <returns></returns>
         public List<string> QueryUnAvailableModules(string productName)
         {
-            List<string> option = new List<string>();
-
             SSMProvider ssmProvider = new SSMProvider();
-            option = ssmProvider.QueryUnAvailableModules(productName);
+            List<string> option = ssmProvider.QueryUnAvailableModules(productName);
 
             return option;
         }
@@ -307,8 +305,6 @@ namespace MedicalManage.Business.Core
 
             using (WebClientEx wc = new WebClientEx())
             {
-                DateTime startDate = DateTime.Now;
-
                 try
                 {
                     ///使用代理
@@ -326,13 +322,11 @@ namespace MedicalManage.Business.Core
                     wc.Timeout = send_data_timeout;
 
                     byte[] responseData = wc.DownloadData(new System.Uri(url));
-                    string str = System.Text.Encoding.UTF8.GetString(responseData);
-
-                    result = str;
+                    result = System.Text.Encoding.UTF8.GetString(responseData);
 
                     // The response is cached only when the download succeeds. A WebException
                     // leaves the cache empty, so the next call retries the server.
-                    SetCacheServiceOption(appId, str);
+                    SetCacheServiceOption(appId, result);
                 }
                 catch (WebException)
                 {
@@ -355,8 +349,6 @@ namespace MedicalManage.Business.Core
 
             using (WebClientEx wc = new WebClientEx())
             {
-                DateTime startDate = DateTime.Now;
-
                 try
                 {
                     ///使用代理
@@ -371,9 +363,7 @@ namespace MedicalManage.Business.Core
                     wc.Encoding = Encoding.UTF8;
                     wc.Timeout = send_data_timeout;
 
-                    string str = wc.UploadString(new System.Uri(url), "POST", jsonData);
-
-                    result = str;
+                    result = wc.UploadString(new System.Uri(url), "POST", jsonData);
                 }
                 catch (WebException)
                 {
@@ -443,8 +433,7 @@ namespace MedicalManage.Business.Core
             {
                 // Any load or parse error is logged. The finally block still decides from
                 // whatever the fields currently hold.
-                string message = ex.Message;
-                RaltariaLogger.Error("配置文件读取失败：" + lpCfgFile + " " + message);
+                RaltariaLogger.Error("配置文件读取失败：" + lpCfgFile + " " + ex.Message);
             }
             finally
             {
@@ -551,8 +540,6 @@ namespace MedicalManage.Business.Core
             // Only the server licence entry expires (default 10 seconds). The client queues and
             // the desktop flag are stored without expiry.
             SetCacheData(CACHE_KEY, obj, session_timeout);
-
-            return;
         }
 
         /// <summary>
@@ -603,8 +590,7 @@ namespace MedicalManage.Business.Core
         /// <returns></returns>
         private object GetCacheData(string cache_key)
         {
-            object obj = RunTimeCacheHelp.getCache(cache_key);
-            return obj;
+            return RunTimeCacheHelp.getCache(cache_key);
         }
 
 
@@ -642,7 +628,7 @@ namespace MedicalManage.Business.Core
         {
             string result = string.Empty;
 
-            if (options != null && options != null && options.Count > 0)
+            if (options != null && options.Count > 0)
             {
                 //判断在返回结果集合中是有此终端配置，如果存在则直接返回
                 int count = options.Where(t => product == t.model).Count();
@@ -676,7 +662,7 @@ namespace MedicalManage.Business.Core
             List<string> result = null;
             List<string> options_productNames = null;
 
-            if (options != null && options != null && options.Count > 0)
+            if (options != null && options.Count > 0)
             {
                 options_productNames = options.Select(t => t.model).ToList();
             }
@@ -738,8 +724,7 @@ namespace MedicalManage.Business.Core
         /// </summary>
         private void EnqueueClientOptions(VerifyServiceOptionsInputParam input)
         {
-            object options = null;
-            options = GetCacheClientOption(appId);
+            object options = GetCacheClientOption(appId);
 
             if (options == null)
             {
@@ -789,8 +774,7 @@ namespace MedicalManage.Business.Core
         /// </summary>
         private void EnqueueTerminalDesktopConfig(UploadTerminalDesktopConfigInputParam input)
         {
-            object options = null;
-            options = GetCacheTerminalDesktopConfig(appId);
+            object options = GetCacheTerminalDesktopConfig(appId);
 
             if (options == null)
             {
@@ -889,8 +873,7 @@ namespace MedicalManage.Business.Core
         /// </summary>
         private void EnqueueTerminalDesktopConfigCount()
         {
-            object options = null;
-            options = GetCacheTerminalDesktopConfigCount(appId);
+            object options = GetCacheTerminalDesktopConfigCount(appId);
 
             if (options == null)
             {

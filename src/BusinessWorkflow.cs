@@ -159,7 +159,7 @@ namespace MedicalManage.Business.Core
 
             // Ordered by count ascending, so the least used business comes first and the most used
             // comes last.
-            return usages.ToList().OrderBy(r => r.Value).Select(r => r.Key).ToArray();
+            return usages.OrderBy(r => r.Value).Select(r => r.Key).ToArray();
         }
     }
 }
