@@ -143,13 +143,13 @@ namespace MedicalManage.Business.Core
             }
             else
             {
-                TimeSpan lastestStartupTime = lockStartupTimes.Max(),
+                TimeSpan latestStartupTime = lockStartupTimes.Max(),
                     earliestShutdownTime = lockShutdownTimes.Min();
 
                 // Uses the latest startup time and earliest shutdown time across the rows in use.
                 // Example: latest startup 09:00 at 08:00 is 60 minutes ahead, over 30, so shutdown
                 // is due now.
-                if ((lastestStartupTime - now.TimeOfDay).TotalMinutes > 30)
+                if ((latestStartupTime - now.TimeOfDay).TotalMinutes > 30)
                 {
                     return now;
                 }

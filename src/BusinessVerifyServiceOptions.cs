@@ -54,7 +54,7 @@ namespace MedicalManage.Business.Core
         /// <summary>
         /// 桌面配置入库延时
         /// </summary>
-        private int desktopConfigSyncProcDelayMulitSecond = 600000;
+        private int desktopConfigSyncProcDelayMilliSecond = 600000;
         #endregion
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace MedicalManage.Business.Core
             lock (lockObj)
             {
                 ///检测配置文件
-                bool started = CheckAppConfiFileAndContent();
+                bool started = CheckAppConfigFileAndContent();
                 // If the config file lacks appId or serviceUrl, nothing is queued or fetched and
                 // the caller gets an empty string.
                 if (started)
@@ -98,13 +98,13 @@ namespace MedicalManage.Business.Core
                     {
                         ///重新连接服务器
                         serviceOptions = GetOptionFromServer();
-                        // A failed GET returns an empty string, not null. ConvetToOption then
+                        // A failed GET returns an empty string, not null. ConvertToOption then
                         // yields null, and FindUploadProducts treats that as "server lists no
                         // products", so every queued product name is uploaded.
                         if (serviceOptions != null)
                         {
                             //转换配置
-                            List<VerifyServiceOptionsContentItem> requestOptions = ConvetToOption(serviceOptions);
+                            List<VerifyServiceOptionsContentItem> requestOptions = ConvertToOption(serviceOptions);
 
                             ///查找手动配置
                             List<string> uploadProductNames = FindUploadProducts(requestOptions);
@@ -136,7 +136,7 @@ namespace MedicalManage.Business.Core
                     {
                         // The same cached JSON string is parsed again here, so a cache hit and a
                         // fresh fetch go through identical lookup logic.
-                        List<VerifyServiceOptionsContentItem> options = ConvetToOption(serviceOptions);
+                        List<VerifyServiceOptionsContentItem> options = ConvertToOption(serviceOptions);
 
                         ///查找终端授权
                         result = FindTerminalOption(input.TerminalMac, input.ProductName, options);
@@ -161,7 +161,7 @@ namespace MedicalManage.Business.Core
             lock (lockObj)
             {
                 ///检测配置文件
-                bool started = CheckAppConfiFileAndContent();
+                bool started = CheckAppConfigFileAndContent();
                 if (started)
                 {
                     ///缓存桌面配置
@@ -183,7 +183,7 @@ namespace MedicalManage.Business.Core
                         ThreadStart threadStart = () =>
                         {
                             //延时等待
-                            Thread.Sleep(desktopConfigSyncProcDelayMulitSecond);
+                            Thread.Sleep(desktopConfigSyncProcDelayMilliSecond);
 
                             // The sync and the reset run under lockObj, so uploads wait rather
                             // than change the cached lists while they are written.
@@ -381,7 +381,7 @@ namespace MedicalManage.Business.Core
         /// 检测配置文件内容
         /// </summary>
         /// <returns></returns>
-        private bool CheckAppConfiFileAndContent()
+        private bool CheckAppConfigFileAndContent()
         {
             bool result = false;
 
@@ -409,14 +409,14 @@ namespace MedicalManage.Business.Core
                                 serviceUrl = node.InnerText;
                                 break;
                             case "syncprocdelaysecond":
-                                int syncProcDelayMulitSecond = 0;
-                                int.TryParse(node.InnerText, out syncProcDelayMulitSecond);
-                                if (syncProcDelayMulitSecond > 0)
+                                int syncProcDelaySecond = 0;
+                                int.TryParse(node.InnerText, out syncProcDelaySecond);
+                                if (syncProcDelaySecond > 0)
                                 {
                                     // The file gives seconds and the field holds milliseconds,
                                     // e.g. 30 becomes 30000. Zero, negative or unparsable values
                                     // keep the previous delay.
-                                    desktopConfigSyncProcDelayMulitSecond = syncProcDelayMulitSecond * 1000;
+                                    desktopConfigSyncProcDelayMilliSecond = syncProcDelaySecond * 1000;
                                 }
                                 break;
                             default:
@@ -599,7 +599,7 @@ namespace MedicalManage.Business.Core
         /// </summary>
         /// <param name="options">json内容</param>
         /// <returns></returns>
-        private List<VerifyServiceOptionsContentItem> ConvetToOption(object options)
+        private List<VerifyServiceOptionsContentItem> ConvertToOption(object options)
         {
             List<VerifyServiceOptionsContentItem> result = null;
 
@@ -797,7 +797,7 @@ namespace MedicalManage.Business.Core
                     else
                     {
                         //双重判断
-                        foreach (string findModles in input.DesktopModels)
+                        foreach (string findModel in input.DesktopModels)
                         {
                             //存在标记
                             bool exist = false;
@@ -810,7 +810,7 @@ namespace MedicalManage.Business.Core
                                 {
                                     if (findDesktopConfig.DesktopModels != null)
                                     {
-                                        int count2 = findDesktopConfig.DesktopModels.Where(t => t == findModles).Count();
+                                        int count2 = findDesktopConfig.DesktopModels.Where(t => t == findModel).Count();
                                         if (count2 > 0)
                                         {
                                             exist = true;
@@ -828,7 +828,7 @@ namespace MedicalManage.Business.Core
                                 {
                                     desktopConfig.DesktopModels = new List<string>();
                                 }
-                                desktopConfig.DesktopModels.Add(findModles);
+                                desktopConfig.DesktopModels.Add(findModel);
                             }
                         }
                     }
