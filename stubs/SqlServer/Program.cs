@@ -267,7 +267,7 @@ class Session
         var start = w.BaseStream.Position;
         // WITH (UPDLOCK, HOLDLOCK) on a table: a named lock on the table, held until the transaction ends.
         var hint = Regex.Match(sql, @"(\w+)\s+with\s*\(\s*updlock\s*,\s*holdlock\s*\)", RegexOptions.IgnoreCase);
-        sql = sql.Remove(hint.Index + hint.Groups[1].Length, hint.Length - hint.Groups[1].Length);
+        if (hint.Success) sql = sql.Remove(hint.Index + hint.Groups[1].Length, hint.Length - hint.Groups[1].Length);
         try
         {
             if (hint.Success)
